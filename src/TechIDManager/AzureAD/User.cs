@@ -1,6 +1,6 @@
 using Microsoft.Graph;
 using Telreria;
-using Telreria.RESTData;
+using static Telreria.RESTData;
 using Telreria.Shared.REST;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using Newtonsoft.Json;
-using Telreria.Shared.RESTData;
 
 namespace Telreria.Shared.REST
 {
