@@ -278,30 +278,13 @@ namespace Microsoft.Graph
         readonly string roleTemplateId;
         internal DirectoryRoleRequestBuilder(GraphDirectory directory, string roleTemplateId) { this.directory = directory; this.roleTemplateId = roleTemplateId; }
 
-        public DirectoryRoleMembersRequestBuilder Members => new DirectoryRoleMembersRequestBuilder(directory, roleTemplateId, null);
+        public DirectoryRoleMembersRequest Members => new DirectoryRoleMembersRequest(directory, roleTemplateId, null);
     }
 
     /// <summary>
-    /// Members of an activated role: Members, Members.References and Members[id].Reference.
+    /// Members of an activated role: Members, Members.References and Members[id].Reference, each
+    /// with its Request().
     /// </summary>
-    public class DirectoryRoleMembersRequestBuilder
-    {
-        readonly GraphDirectory directory;
-        readonly string roleTemplateId;
-        readonly string memberId;
-        internal DirectoryRoleMembersRequestBuilder(GraphDirectory directory, string roleTemplateId, string memberId)
-        {
-            this.directory = directory;
-            this.roleTemplateId = roleTemplateId;
-            this.memberId = memberId;
-        }
-
-        public DirectoryRoleMembersRequestBuilder References => this;
-        public DirectoryRoleMembersRequestBuilder this[string id] => new DirectoryRoleMembersRequestBuilder(directory, roleTemplateId, id);
-        public DirectoryRoleMembersRequestBuilder Reference => this;
-        public DirectoryRoleMembersRequest Request() => new DirectoryRoleMembersRequest(directory, roleTemplateId, memberId);
-    }
-
     public class DirectoryRoleMembersRequest
     {
         readonly GraphDirectory directory;
@@ -313,6 +296,11 @@ namespace Microsoft.Graph
             this.roleTemplateId = roleTemplateId;
             this.memberId = memberId;
         }
+
+        public DirectoryRoleMembersRequest References => this;
+        public DirectoryRoleMembersRequest this[string id] => new DirectoryRoleMembersRequest(directory, roleTemplateId, id);
+        public DirectoryRoleMembersRequest Reference => this;
+        public DirectoryRoleMembersRequest Request() => this;
 
         public Task<List<DirectoryObject>> GetAsync() =>
             Task.FromResult(directory.FindActiveRole(roleTemplateId).Select(id => new DirectoryObject { Id = id }).ToList());

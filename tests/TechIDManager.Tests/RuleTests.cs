@@ -179,10 +179,10 @@ namespace TechIDManager.Tests
             using var folder = new WorkFolder();
             File.WriteAllText("LocalDataStore.json", "{\"UserName\": \"{firstinitial}{last} {company}\", \"DisplayName\": \"{last}, {first}\"}");
 
-            var user = new User(Tech("John", "Smith"), Storage);
+            var user = new User(Tech("J", "Smith"), Storage);
 
             Assert.Equal("JSmithacme@contoso.example", user.AD_UserName);
-            Assert.Equal("Smith, John", user.AD_DisplayName);
+            Assert.Equal("Smith, J", user.AD_DisplayName);
         }
 
         [Fact]

@@ -106,11 +106,11 @@ namespace TechIDManager.AzureAD
             template = VerifyAndReplaceValue(template, "{user}", user_name);
             template = VerifyAndReplaceValue(template, "{first}", first_name);
             template = VerifyAndReplaceValue(template, "{last}", last_name);
-            // Initials are filled in only when the name is longer than one character. Otherwise
-            // the placeholder text stays in the result.
-            if (first_name != null && first_name.Length > 1)
+            // Initials are the first letter of any non-empty name. With an empty name the
+            // placeholder text stays in the result.
+            if (first_name != null && first_name.Length > 0)
                 template = VerifyAndReplaceValue(template, "{firstinitial}", first_name.Substring(0, 1));
-            if (last_name != null && last_name.Length > 1)
+            if (last_name != null && last_name.Length > 0)
                 template = VerifyAndReplaceValue(template, "{lastinitial}", last_name.Substring(0, 1));
             return template;
         }
