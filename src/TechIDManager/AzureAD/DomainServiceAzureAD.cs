@@ -39,8 +39,9 @@ namespace TechIDManager.AzureAD
         /// </summary>
         public static async Task RunOnce()
         {
-            if (LocalDataStore.GetStringValue("CentralHostAddress") != "")
-                Consts.CentralHostAddress = LocalDataStore.GetStringValue("CentralHostAddress");
+            string address = LocalDataStore.GetStringValue("CentralHostAddress");
+            if (address != "")
+                Consts.CentralHostAddress = address;
             var centralHost = new CentralHost(Consts.CentralHostAddress, LocalDataStore.GetStringValue("ClientGuid"));
             centralHost.DomainGuid = LocalDataStore.GetStringValue("DomainGuid");
 
