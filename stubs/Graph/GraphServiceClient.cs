@@ -102,9 +102,11 @@ namespace Microsoft.Graph
             return members;
         }
 
+        public static T Clone<T>(T value) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value));
+
         public static User Copy(User user)
         {
-            var copy = JsonSerializer.Deserialize<User>(JsonSerializer.Serialize(user));
+            var copy = Clone(user);
             copy.PasswordProfile = null;
             return copy;
         }
@@ -165,7 +167,7 @@ namespace Microsoft.Graph
         {
             directory.CheckNameFree(user.UserPrincipalName, null);
             GraphDirectory.CheckPassword(user.PasswordProfile);
-            var stored = JsonSerializer.Deserialize<User>(JsonSerializer.Serialize(user));
+            var stored = GraphDirectory.Clone(user);
             stored.Id = Guid.NewGuid().ToString();
             directory.Users.Add(stored);
             directory.Save();
@@ -237,8 +239,7 @@ namespace Microsoft.Graph
 
         public RoleDefinitionsCollectionRequest Select(string value) => this;
 
-        public Task<List<UnifiedRoleDefinition>> GetAsync() =>
-            Task.FromResult(JsonSerializer.Deserialize<List<UnifiedRoleDefinition>>(JsonSerializer.Serialize(directory.RoleDefinitions)));
+        public Task<List<UnifiedRoleDefinition>> GetAsync() => Task.FromResult(GraphDirectory.Clone(directory.RoleDefinitions));
     }
 
     public class DirectoryRolesCollectionRequestBuilder
