@@ -70,7 +70,9 @@ namespace TechIDManager.AzureAD
                 bool passwords_due = data_storage.LastRun.Date < DateTime.Today
                     && DateTime.Now.TimeOfDay >= new TimeSpan(setup.Hour24ToRun, setup.MinuteToRun, 0);
 
-                // A tech list that could not be read would disable every account below.
+                // A tech list that could not be read would disable every account below. The last
+                // exception is cleared first, so that an earlier failed PostInfo does not count.
+                centralHost.ClearLastException();
                 var techs = centralHost.tech.GetDomainSpecificList();
                 if (centralHost.HasLastException())
                     throw new Exception("The tech list could not be read.");
