@@ -108,9 +108,8 @@ namespace Telreria
             }
             catch (Exception e)
             {
-                // Decryption failures come back as text and are not thrown. Callers can only spot
-                // them by this prefix.
-                return "Error Decrypting " + e.ToString();
+                // A failure is thrown, so that its text is never taken for decrypted text.
+                throw new Exception("Error Decrypting", e);
             }
         }
 

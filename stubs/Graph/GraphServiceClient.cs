@@ -154,14 +154,31 @@ namespace Microsoft.Graph
         public UsersCollectionRequest Request() => new UsersCollectionRequest(directory);
     }
 
+    /// <summary>
+    /// One page of users, with the request for the next page, or null after the last.
+    /// </summary>
+    public class UsersCollectionPage : List<User>
+    {
+        public UsersCollectionRequest NextPageRequest { get; set; }
+    }
+
     public class UsersCollectionRequest
     {
+        const int PageSize = 100;
         readonly GraphDirectory directory;
-        internal UsersCollectionRequest(GraphDirectory directory) { this.directory = directory; }
+        readonly int skip;
+        internal UsersCollectionRequest(GraphDirectory directory, int skip = 0) { this.directory = directory; this.skip = skip; }
 
         public UsersCollectionRequest Select(string value) => this;
 
-        public Task<List<User>> GetAsync() => Task.FromResult(directory.Users.Select(GraphDirectory.Copy).ToList());
+        public Task<UsersCollectionPage> GetAsync()
+        {
+            var page = new UsersCollectionPage();
+            page.AddRange(directory.Users.Skip(skip).Take(PageSize).Select(GraphDirectory.Copy));
+            if (directory.Users.Count > skip + PageSize)
+                page.NextPageRequest = new UsersCollectionRequest(directory, skip + PageSize);
+            return Task.FromResult(page);
+        }
 
         public Task<User> AddAsync(User user)
         {

@@ -88,7 +88,7 @@ namespace TechIDManager.Tests
 
             Assert.Matches("^([0-9A-F]{2}-)+[0-9A-F]{2}$", encrypted);
             Assert.Equal("jsmith.acme@contoso.example", rsa.DecryptS(encrypted));
-            Assert.StartsWith("Error Decrypting", other.DecryptS(encrypted));
+            Assert.StartsWith("Error Decrypting", Assert.Throws<Exception>(() => other.DecryptS(encrypted)).Message);
         }
 
         [Fact]
@@ -193,6 +193,10 @@ namespace TechIDManager.Tests
 
             var error = Assert.Throws<Exception>(() => new User(Tech(null, "Smith"), Storage));
             Assert.Contains("{first}", error.Message);
+
+            File.WriteAllText("LocalDataStore.json", "{\"UserName\": \"{firstinitial}{last}\"}");
+            error = Assert.Throws<Exception>(() => new User(Tech(null, "Smith"), Storage));
+            Assert.Contains("{firstinitial}", error.Message);
         }
     }
 }

@@ -106,12 +106,12 @@ namespace TechIDManager.AzureAD
             template = VerifyAndReplaceValue(template, "{user}", user_name);
             template = VerifyAndReplaceValue(template, "{first}", first_name);
             template = VerifyAndReplaceValue(template, "{last}", last_name);
-            // Initials are the first letter of any non-empty name. With an empty name the
-            // placeholder text stays in the result.
-            if (first_name != null && first_name.Length > 0)
-                template = VerifyAndReplaceValue(template, "{firstinitial}", first_name.Substring(0, 1));
-            if (last_name != null && last_name.Length > 0)
-                template = VerifyAndReplaceValue(template, "{lastinitial}", last_name.Substring(0, 1));
+            // Initials are the first letter of the name. An empty name gives no initial, so a
+            // template that uses it throws like the other placeholders.
+            if (first_name != null)
+                template = VerifyAndReplaceValue(template, "{firstinitial}", first_name.Length > 0 ? first_name.Substring(0, 1) : "");
+            if (last_name != null)
+                template = VerifyAndReplaceValue(template, "{lastinitial}", last_name.Length > 0 ? last_name.Substring(0, 1) : "");
             return template;
         }
 
@@ -387,6 +387,10 @@ namespace TechIDManager.AzureAD
                                         Log(0, "Failed activating that role: " + ex2.ToString());
                                     }
                                 }
+                                else if (error != null)
+                                {
+                                    Log(0, "Error assigning role " + group + " to user " + user_name + ": " + error.ToString());
+                                }
                                 error = null;
                             }
                             else
@@ -470,15 +474,20 @@ namespace TechIDManager.AzureAD
         public static async Task<bool> LookForSyncedUser(GraphServiceClient graphClient)
         {
             var users = await graphClient.Users.Request().Select("userPrincipalName,id,accountEnabled,OnPremisesSyncEnabled").GetAsync();
-            foreach (var u in users)
+            // The users come a page at a time; every page is looked at.
+            while (users != null)
             {
-                if(u.OnPremisesSyncEnabled != null && u.OnPremisesSyncEnabled.Value)
+                foreach (var u in users)
                 {
-                    if (u.AccountEnabled != null && u.AccountEnabled.Value)
+                    if(u.OnPremisesSyncEnabled != null && u.OnPremisesSyncEnabled.Value)
                     {
-                        return true;
+                        if (u.AccountEnabled != null && u.AccountEnabled.Value)
+                        {
+                            return true;
+                        }
                     }
                 }
+                users = users.NextPageRequest == null ? null : await users.NextPageRequest.GetAsync();
             }
             return false;
         }
@@ -489,14 +498,15 @@ namespace TechIDManager.AzureAD
             // This means a role assigned during a run is not seen by DoesUserHaveRole in that run.
             if (UserToRoleId != null)
                 return true;
-            UserToRoleId = new Dictionary<string, List<string>>();
-
+            // The cache is marked as loaded only once the role definitions have been read, so a
+            // failed read is tried again on the next query.
             var def = await graphClient.RoleManagement.Directory.RoleDefinitions.Request().Select("DisplayName,Id,TemplateId").GetAsync();
+            UserToRoleId = new Dictionary<string, List<string>>();
             foreach (var d in def)
             {
                 string RoleId = d.TemplateId;
                 string name = d.DisplayName;
-                if (!RoleNameToRoleTemplateId.ContainsKey(name))
+                if (!RoleNameToRoleTemplateId.ContainsKey(name.ToLower()))
                     RoleNameToRoleTemplateId.Add(name.ToLower(), RoleId);
                 try
                 {
