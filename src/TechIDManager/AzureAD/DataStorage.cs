@@ -55,14 +55,14 @@ namespace TechIDManager.AzureAD
 
         public string ToJson()
         {
-            // Null options mean default System.Text.Json behaviour: property names are kept as
-            // written and matched case-sensitively when read back.
-            return JsonSerializer.Serialize(this, (JsonSerializerOptions)null);
+            // Default System.Text.Json options: property names are kept as written and matched
+            // case-sensitively when read back.
+            return JsonSerializer.Serialize(this);
         }
 
         public void ToJson(System.IO.Stream output)
         {
-            JsonSerializer.Serialize(output, this, (JsonSerializerOptions)null);
+            JsonSerializer.Serialize(output, this);
         }
 
         /// <summary>
@@ -72,9 +72,9 @@ namespace TechIDManager.AzureAD
         public static DataStorage FromJson(System.IO.Stream input) {
             try
             {
-                return JsonSerializer.Deserialize<DataStorage>(input, (JsonSerializerOptions)null);
+                return JsonSerializer.Deserialize<DataStorage>(input);
             }
-            catch ( Exception e )
+            catch (Exception)
             {
                 return null;
             }
@@ -87,9 +87,9 @@ namespace TechIDManager.AzureAD
             {
                 // A null input string makes Deserialize throw ArgumentNullException, and that is
                 // caught here, so the result is null.
-                return JsonSerializer.Deserialize<DataStorage>(input, (JsonSerializerOptions)null);
+                return JsonSerializer.Deserialize<DataStorage>(input);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return null;
             }
