@@ -361,15 +361,15 @@ namespace Telreria
 
         /// <summary>
         /// Returns Default for null, empty or unparseable input, and parse failures are recorded.
-        /// The JSON literal null yields default(t), not Default.
+        /// The JSON literal null yields default(T), not Default.
         /// </summary>
-        public t Deserialize<t>(string s, t Default)
+        public T Deserialize<T>(string s, T Default)
         {
             try
             {
                 if (s != null && s != "")
                 {
-                    return Newtonsoft.Json.JsonConvert.DeserializeObject<t>(s);
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(s);
                 }
             }
             catch (Exception e)
