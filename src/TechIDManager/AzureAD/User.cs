@@ -235,7 +235,7 @@ namespace TechIDManager.AzureAD
                     if (graph_user != null)
                     {
                         graph_user.AccountEnabled = false;
-                        var r2 = await graphClient.Users[graph_user.Id].Request().UpdateAsync(graph_user);
+                        await graphClient.Users[graph_user.Id].Request().UpdateAsync(graph_user);
                     }
                 }
                 catch (Exception ex)
@@ -249,7 +249,6 @@ namespace TechIDManager.AzureAD
 
         public async Task<bool> CreateOrUpdateUserAccount(CentralHost centralHost, GraphServiceClient graphClient)
         {
-            bool ret = false;
             try
             {
                 Log(0, "working on " + user_name + " (" + AD_UserName + ")");
@@ -361,7 +360,7 @@ namespace TechIDManager.AzureAD
                                     {
                                         Id = graph_user.Id
                                     };
-                                    await (graphClient.DirectoryRoles["roleTemplateId=" + RoleId].Members.References.Request().AddAsync(user_to_assign));
+                                    await graphClient.DirectoryRoles["roleTemplateId=" + RoleId].Members.References.Request().AddAsync(user_to_assign);
                                 }
                                 catch (ServiceException ex)
                                 {
@@ -426,7 +425,7 @@ namespace TechIDManager.AzureAD
                 ErrorCreatingOrUpdating = true;
             }
             Log(0, "Done with " + user_name);
-            return ret;
+            return false;
         }
 
         static void Log(int level, string message)
