@@ -185,11 +185,11 @@ namespace Telreria.Shared.REST
             /// </summary>
             public RESTData.Domain GetOtherSetup(string DomainGuid)
             {
-                var orginal = new CentralHost(centralHost);
-                orginal.nvc.Remove("DomainGuid");
-                orginal.nvc.Add("DomainGuid", DomainGuid);
-                var jsonResponse = orginal.Get("/domain/setup", true);
-                return orginal.Deserialize<RESTData.Domain>(jsonResponse, new RESTData.Domain());
+                var copy = new CentralHost(centralHost);
+                copy.nvc.Remove("DomainGuid");
+                copy.nvc.Add("DomainGuid", DomainGuid);
+                var jsonResponse = copy.Get("/domain/setup", true);
+                return copy.Deserialize<RESTData.Domain>(jsonResponse, new RESTData.Domain());
             }
 
             /// <summary>
