@@ -103,16 +103,16 @@ namespace Telreria
             {
                 // The dashes come on top of the length. 16 characters become 4 groups of 4 joined
                 // by 3 dashes, 19 in all, and 10 characters become "abcd-efgh-ij".
-                StringBuilder props = new StringBuilder();
+                StringBuilder grouped = new StringBuilder();
                 while (res.Length > 0)
                 {
-                    int gap = res.Length > 3 ? 4 : res.Length;
-                    props.Append(res.ToString().Substring(0, gap));
-                    res.Remove(0, gap);
+                    int groupLength = res.Length > 3 ? 4 : res.Length;
+                    grouped.Append(res.ToString().Substring(0, groupLength));
+                    res.Remove(0, groupLength);
                     if (res.Length > 0)
-                        props.Append("-");
+                        grouped.Append("-");
                 }
-                return props.ToString();
+                return grouped.ToString();
             }
         }
     }
